@@ -155,15 +155,15 @@ Console.Write(
 private static String NomCompletRepertoire(DirectoryInfo Repertoire)
 {
 String Chemin=Repertoire.FullName;
-// A length of 3 means a drive root such as "C:\"; the recursion stops there and returns the
-// upper-cased drive letter without the backslash.
-if(Chemin.Length==3)
+// A directory with no parent is a root such as "C:\" or "/"; the recursion stops there and returns
+// its upper-cased name without the trailing separator ("C:" or "").
+if(Repertoire.Parent==null)
   {
-  return Chemin.ToUpper().Substring(0,2);
+  return Chemin.ToUpper().Substring(0,Chemin.Length-1);
   }
 // The directory is looked up again in its parent so the name comes back in the casing stored on
 // disk, not as typed.
-Chemin=NomCompletRepertoire(Repertoire.Parent)+"\\"+
+Chemin=NomCompletRepertoire(Repertoire.Parent)+Path.DirectorySeparatorChar+
 Path.GetFileName(Directory.GetDirectories(Repertoire.Parent.FullName,
                                           Repertoire.Name  )[0]);
 return Chemin;
@@ -174,7 +174,7 @@ private static String CalculeNomCompletFichier(FileInfo InfosFichier)
 String Chemin;
 // The file name is looked up again for the same reason; the names it builds are compared
 // upper-cased with the zip paths.
-Chemin=NomCompletRepertoire(InfosFichier.Directory)+"\\"+
+Chemin=NomCompletRepertoire(InfosFichier.Directory)+Path.DirectorySeparatorChar+
        Path.GetFileName(Directory.GetFiles(InfosFichier.Directory.FullName,
                                            InfosFichier.Name  )[0]);
 return Chemin;
@@ -189,7 +189,7 @@ RecursionRepertoire++;
 if(RecursionRepertoire==1)
   {
   RepertoireBase=NomChemin;
-  if(RepertoireBase.EndsWith("\\"))
+  if(RepertoireBase.EndsWith(Path.DirectorySeparatorChar))
     RepertoireBase=RepertoireBase.Substring(0,RepertoireBase.Length-1);
   }
 

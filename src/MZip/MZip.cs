@@ -52,8 +52,7 @@ public String SansCle()
 for(int i=0;i<NombreCommandes;i++)
   {
   if(Utilise[i]) continue;
-  // An empty argument would throw here because index 0 does not exist.
-  if(Args[i][0]=='/') continue;
+  if(Args[i].StartsWith("/")) continue;
   Utilise[i]=true;
   return Args[i];
   }

@@ -529,14 +529,14 @@ for(int i=0;i<ListeFichiers.Count;i++)
     FileInfo InfosFichier=new FileInfo(TexteTemp);
     entree.DateTime=InfosFichier.LastWriteTime;
     entree.Size=InfosFichier.Length;
-    // The header is written before the file is opened; if opening fails, the entry is left in the
-    // archive and " failed." is printed.
-    archiveSortie.PutNextEntry(entree);
+    // The file is opened before the header is written; if opening fails, no entry is left open in
+    // the archive and " failed." is printed.
     FileStream ancienStream=new FileStream(
                      ((NomsFichier)ListeFichiers.GetByIndex(i)).NomChemin,
                                   FileMode.Open,
                                   FileAccess.Read,
                                   FileShare.Read);
+    archiveSortie.PutNextEntry(entree);
     while(true)
       {
       int nombreLus=ancienStream.Read(BufTransfert,0,1048576);

@@ -546,6 +546,7 @@ for(int i=0;i<ListeFichiers.Count;i++)
         }
       archiveSortie.Write(BufTransfert,0,nombreLus);
       }
+    ancienStream.Close();
     Console.Write(" done.");
     }
   catch(Exception )

@@ -33,7 +33,10 @@ Directory.Delete(Dossier,true);
 
 private String Lance(params String[] Arguments)
 {
-ProcessStartInfo Depart=new ProcessStartInfo("dotnet");
+// MZip tourne avec au plus 128 fichiers ouverts, assez pour lui s'il referme chaque fichier stocké.
+ProcessStartInfo Depart=new ProcessStartInfo("prlimit");
+Depart.ArgumentList.Add("--nofile=128");
+Depart.ArgumentList.Add("dotnet");
 Depart.ArgumentList.Add(typeof(AnalyseCommande).Assembly.Location);
 foreach(String Argument in Arguments) Depart.ArgumentList.Add(Argument);
 Depart.WorkingDirectory=Dossier;
@@ -81,6 +84,11 @@ String Sortie=Lance("/zip=data/arch","c.txt","data");
 Assert.Contains("Adding file "+Path.Combine(Dossier,"c.txt")+" ... done.",Sortie);
 Assert.Equal(new[]{"a.txt","b.txt","c.txt"},Entrees("data/arch.zip"));
 Assert.False(File.Exists(Path.Combine(Dossier,"data","arch.zip.mztemp")));
+// Deux cents fichiers dépassent la limite de Lance si chacun reste ouvert après avoir été stocké.
+Directory.CreateDirectory(Path.Combine(Dossier,"beaucoup"));
+for(int i=0;i<200;i++) File.WriteAllText(Path.Combine(Dossier,"beaucoup","f"+i),"f");
+Assert.DoesNotContain("failed",Lance("/zip=beaucoup","beaucoup"));
+Assert.Equal(200,Entrees("beaucoup.zip").Length);
 }
 
 [Fact]

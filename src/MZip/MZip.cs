@@ -431,6 +431,9 @@ foreach(String Entree in Entrees)
     }
   catch(Exception )
     {
+    // A directory that failed midway leaves the depth counter raised; it is reset so that the next
+    // directory sets its own base.
+    RecursionRepertoire=0;
     Console.WriteLine("Cannot find file "+Entree);
     }
   }

@@ -305,7 +305,6 @@ ArrayList Entrees=new ArrayList();
 // One 1 MiB buffer (1048576 bytes) is shared by the merge copy and the file copy; the read sizes
 // below are capped at this same length.
 byte[] BufTransfert=new byte[1048576];
-String TexteTemp;
 
 AnalyseCommande ac=new AnalyseCommande(args);
 
@@ -337,8 +336,7 @@ if(NomFichierZip!=null)
   try
     {
     // This FileInfo is built only to reject an invalid path syntax before any work starts.
-    TexteTemp=NomFichierZip;
-    FileInfo fi=new FileInfo(TexteTemp);
+    FileInfo fi=new FileInfo(NomFichierZip);
     }
   catch(Exception )
     {
@@ -528,8 +526,7 @@ for(int i=0;i<ListeFichiers.Count;i++)
     ZipEntry entree=new ZipEntry(
                     ZipEntry.CleanName(
                     ((NomsFichier)ListeFichiers.GetByIndex(i)).NomReduit));
-    TexteTemp=((NomsFichier)ListeFichiers.GetByIndex(i)).NomChemin;
-    FileInfo InfosFichier=new FileInfo(TexteTemp);
+    FileInfo InfosFichier=new FileInfo(((NomsFichier)ListeFichiers.GetByIndex(i)).NomChemin);
     entree.DateTime=InfosFichier.LastWriteTime;
     entree.Size=InfosFichier.Length;
     // The file is opened before the header is written; if opening fails, no entry is left open in

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Collections;
 using ICSharpCode.SharpZipLib.Zip;
+using ICSharpCode.SharpZipLib.Zip.Compression;
 using MZip;
 
 namespace MZip
@@ -302,8 +303,8 @@ if(Directory.Exists(NomChemin))
 public static void Main(String[] args)
 {
 ArrayList Entrees=new ArrayList();
-// One 1 MiB buffer (1048576 bytes) is shared by the merge copy and the file copy; the read sizes
-// below are capped at this same length.
+// One 1 MiB buffer is shared by the merge copy and the file copy; each read below takes at most
+// its length.
 byte[] BufTransfert=new byte[1048576];
 
 AnalyseCommande ac=new AnalyseCommande(args);
@@ -460,7 +461,7 @@ try
                                 FileShare.None);
 
   archiveSortie=new ZipOutputStream(nouveauStream);
-  archiveSortie.SetLevel(9);
+  archiveSortie.SetLevel(Deflater.BEST_COMPRESSION);
               
   if(Fusion)
     {
@@ -496,7 +497,7 @@ try
         while(RestantTransfert!=0)
           {
           int nombreLus=archiveEntree.Read(BufTransfert,0,
-                       (RestantTransfert<1048576)?RestantTransfert:1048576);
+                       (RestantTransfert<BufTransfert.Length)?RestantTransfert:BufTransfert.Length);
           if(nombreLus == 0)
             {
             break;
@@ -539,7 +540,7 @@ for(int i=0;i<ListeFichiers.Count;i++)
     archiveSortie.PutNextEntry(entree);
     while(true)
       {
-      int nombreLus=ancienStream.Read(BufTransfert,0,1048576);
+      int nombreLus=ancienStream.Read(BufTransfert,0,BufTransfert.Length);
       if(nombreLus == 0)
         {
         break;

@@ -532,7 +532,7 @@ for(int i=0;i<ListeFichiers.Count;i++)
     entree.Size=InfosFichier.Length;
     // The file is opened before the header is written; if opening fails, no entry is left open in
     // the archive and " failed." is printed.
-    FileStream ancienStream=new FileStream(
+    FileStream fichierStream=new FileStream(
                      ((NomsFichier)ListeFichiers.GetByIndex(i)).NomChemin,
                                   FileMode.Open,
                                   FileAccess.Read,
@@ -540,14 +540,14 @@ for(int i=0;i<ListeFichiers.Count;i++)
     archiveSortie.PutNextEntry(entree);
     while(true)
       {
-      int nombreLus=ancienStream.Read(BufTransfert,0,BufTransfert.Length);
+      int nombreLus=fichierStream.Read(BufTransfert,0,BufTransfert.Length);
       if(nombreLus == 0)
         {
         break;
         }
       archiveSortie.Write(BufTransfert,0,nombreLus);
       }
-    ancienStream.Close();
+    fichierStream.Close();
     Console.Write(" done.");
     }
   catch(Exception )

@@ -3,7 +3,6 @@ using System.IO;
 using System.Collections;
 using ICSharpCode.SharpZipLib.Zip;
 using ICSharpCode.SharpZipLib.Zip.Compression;
-using MZip;
 
 namespace MZip
 {
